@@ -26,19 +26,21 @@ namespace DeviceSim
                 _ = ServeFirmware(listener, ip);
             }
 
+            // The mac is made from the device's address, so each device has its own.
+            var replies = ips.Select(ip =>
+            {
+                var mac = "02:00:" + string.Join(":", IPAddress.Parse(ip).GetAddressBytes().Select(b => b.ToString("X2")));
+                return Encoding.ASCII.GetBytes($"{ip}|127.0.0.1|255.0.0.0|{mac}|DeviceSim");
+            }).ToArray();
+
             using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, Port));
             Console.WriteLine($"DeviceSim listening on port {Port}: {string.Join(" ", ips)}");
             while (true)
             {
                 IPEndPoint from = null;
                 udp.Receive(ref from);
-                foreach (var ip in ips)
-                {
-                    // The mac is made from the device's address, so each device has its own.
-                    var mac = "02:00:" + string.Join(":", IPAddress.Parse(ip).GetAddressBytes().Select(b => b.ToString("X2")));
-                    var reply = Encoding.ASCII.GetBytes($"{ip}|127.0.0.1|255.0.0.0|{mac}|DeviceSim");
+                foreach (var reply in replies)
                     udp.Send(reply, reply.Length, from);
-                }
             }
         }
 
