@@ -203,8 +203,8 @@ namespace DABridge
             // 设置进度回调
             updater.SetProgressAction((p) =>
             {
-                // Four decimals, for example 0.5 prints as "PROGRESS 0.5000".
-                Console.WriteLine($"PROGRESS {p:0.0000}");
+                // Four decimals with a point in any locale, for example 0.5 prints as "PROGRESS 0.5000".
+                Console.WriteLine(FormattableString.Invariant($"PROGRESS {p:0.0000}"));
             });
 
             // 设置消息回调

@@ -12,6 +12,8 @@ namespace DABridge.Tests
         static Process Start(string dll, params string[] args)
         {
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            // A locale with a decimal comma, so output that follows the host's locale shows.
+            info.Environment["LC_ALL"] = "de_DE.UTF-8";
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
             foreach (var a in args) info.ArgumentList.Add(a);
             return Process.Start(info);
